@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Linq;
+using Solrovan;
+using ViDiGoIntegrationBL.Config;
+using ViDiGoIntegrationBL.Config.Items;
+
+namespace ViDiGoIntegrationBL.Logic.Utils
+{
+    public static class ReplacementAttributesItemExtensions
+    {
+        public static ReplacementAttributesItem GetReplacementAttribute(this IEnumerable<ReplacementAttributesItem> items, MediaType media_type)
+        {
+            ReplacementAttributesItem found;
+
+            // Zero media type means no specific type, so an empty item with all properties null is
+            // returned.
+            if (media_type != 0)
+            {
+                found = items.FirstOrDefault(x => x.Type == media_type);
+
+                // An unconfigured type still gets an item carrying that type, so callers never
+                // receive null.
+                if (found == null)
+                {
+                    return new ReplacementAttributesItem() { Type = media_type };
+                }
+
+                return found;
+            }
+
+            // Return default (empty) values
+            found = new ReplacementAttributesItem();
+
+            return found; // Returning empty ReplacementAttribute with all properties == null
+        }
+    }
+}
