@@ -1,8 +1,6 @@
 using System;
 using CommonUtils.Annotations;
 using Solrovan;
-using Solrovan.MediaPlugins.Shared.InputPlugin;
-using Solrovan.MediaPlugins.Shared.OutputPlugin;
 using Solrovan.Plugins;
 using Solrovan.Sys;
 using D23API.ViDiGo;

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
+using System.Xml;
 using System.Xml.Linq;
 
 using CommonUtils.Annotations;
@@ -106,9 +107,16 @@ namespace ViDiGoIntegrationBL.Logic
 
             _incomeData = data;
 
-            var root_elem = XDocument.Parse(_incomeData);
-
-            var incoming_queue = ParsePlayerElements(_d2Logger, _config, root_elem);
+            PlayerQueue incoming_queue;
+            try
+            {
+                incoming_queue = ParsePlayerElements(_d2Logger, _config, XDocument.Parse(_incomeData));
+            }
+            catch (XmlException)
+            {
+                // Thrown out of here, it would fault the processing block and stop every later event.
+                incoming_queue = null;
+            }
 
             if (incoming_queue == null)
             {
