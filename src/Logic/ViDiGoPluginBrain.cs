@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
-using System.Xml;
 using System.Xml.Linq;
 
 using CommonUtils.Annotations;
@@ -112,7 +111,7 @@ namespace ViDiGoIntegrationBL.Logic
             {
                 incoming_queue = ParsePlayerElements(_d2Logger, _config, XDocument.Parse(_incomeData));
             }
-            catch (XmlException)
+            catch (System.Xml.XmlException)
             {
                 // Thrown out of here, it would fault the processing block and stop every later event.
                 incoming_queue = null;
