@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using Solrovan;
+using Solrovan.Events;
 using ViDiGoIntegrationBL.Config.Items;
 using Xunit;
 using static ViDiGoIntegrationBL.Tests.TestHost;
@@ -47,9 +48,11 @@ namespace ViDiGoIntegrationBL.Tests
         [InlineData( true, "" )]
         public void DisabledOrNoTargetUri_PostsNothing_UntilASavedConfigEnablesIt( bool is_enabled, string target_uri )
         {
+            // OnEvent is called here as the event server calls it, so each event is taken before the
+            // next save.
             using ( var host = new TestHost( new ViDiGoPluginConfig { IsEnabled = is_enabled, TargetUri = target_uri } ) )
             {
-                host.Subscriber.OnEvent( new Solrovan.Events.XmlEvent( Queue( Item( 1, "Ignored", playing: true ) ) ) );
+                host.Subscriber.OnEvent( new XmlEvent( Queue( Item( 1, "Ignored", playing: true ) ) ) );
 
                 var config = host.PluginManager.ConfigProvider.GetConfig();
                 config.IsEnabled = true;
@@ -60,7 +63,7 @@ namespace ViDiGoIntegrationBL.Tests
 
                 config.IsEnabled = false;
                 host.PluginManager.ConfigProvider.SaveConfig( config );
-                host.Subscriber.OnEvent( new Solrovan.Events.XmlEvent( Queue( Item( 3, "Ignored", playing: true ) ) ) );
+                host.Subscriber.OnEvent( new XmlEvent( Queue( Item( 3, "Ignored", playing: true ) ) ) );
                 config.IsEnabled = true;
                 host.PluginManager.ConfigProvider.SaveConfig( config );
                 host.AssertOnlySentinelPosted();
