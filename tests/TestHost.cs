@@ -36,7 +36,6 @@ namespace ViDiGoIntegrationBL.Tests
 
         public string SystemPath => Path.Combine( _root, "system" );
         public string TargetUri { get; }
-        public int PostCount { get; private set; }
         public ViDiGoPluginManager PluginManager { get; private set; }
         public ViDiGoXPlayerSubscriber Subscriber { get; private set; }
 
@@ -102,7 +101,6 @@ namespace ViDiGoIntegrationBL.Tests
         public JArray NextPost()
         {
             Assert.True( _posts.TryTake( out var body, _timeout ), "no post came" );
-            PostCount++;
             return (JArray) JObject.Parse( body )["BroadcastItem"];
         }
 

@@ -72,13 +72,10 @@ namespace WpfUtils.Windows.Utils
 
     public class DialogInfo
     {
-        public DialogType Type { get; }
-
         public Func<Window> CreateView { get; }
 
         public DialogInfo( DialogType type, Func<Window> create_view )
         {
-            this.Type = type;
             this.CreateView = create_view;
         }
     }
