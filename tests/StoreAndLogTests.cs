@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Newtonsoft.Json;
 using Solrovan;
 using ViDiGoIntegrationBL.Config.Items;
@@ -56,7 +57,8 @@ namespace ViDiGoIntegrationBL.Tests
 
                 var config = host.PluginManager.ConfigProvider.GetConfig();
 
-                Assert.Equal( JsonConvert.SerializeObject( new ViDiGoPluginConfig() ), JsonConvert.SerializeObject( config ) );
+                var defaults = new ViDiGoPluginConfig { LogFolderPath = ViDiGoLogManager.LOG_FOLDER_PATH };
+                Assert.Equal( JsonConvert.SerializeObject( defaults ), JsonConvert.SerializeObject( config ) );
                 Assert.Equal( stored == "{broken", host.DebugOutput.Contains( "Error: Failed to read ViDiGo settings: {broken" ) );
             }
         }
@@ -78,12 +80,39 @@ namespace ViDiGoIntegrationBL.Tests
                 var file = Path.Combine( folder, DateTime.Now.ToString( "yyyy-MM-dd" ) + ".txt" );
                 TestHost.WaitFor( () => File.Exists( file ) && File.ReadAllText( file ).Contains( "oops" ), "the log file" );
                 var lines = File.ReadAllLines( file );
-                Assert.Equal( 2, lines.Length );
-                Assert.Matches( @"^\d\d:\d\d:\d\d\.\d{3}  === hello$", lines[0] );
-                Assert.Matches( @"^\d\d:\d\d:\d\d\.\d{3} Error! === oops$", lines[1] );
-                Assert.Equal( new[] { lines[0] + Environment.NewLine, lines[1] + Environment.NewLine }, added );
+                Assert.Equal( 3, lines.Length );
+                Assert.EndsWith( "  === ViDiGo notification stopped by config changes", lines[0] );
+                Assert.Matches( @"^\d\d:\d\d:\d\d\.\d{3}  === hello$", lines[1] );
+                Assert.Matches( @"^\d\d:\d\d:\d\d\.\d{3} Error! === oops$", lines[2] );
+                Assert.Equal( new[] { lines[1] + Environment.NewLine, lines[2] + Environment.NewLine }, added );
                 Assert.Contains( "Log: ViDiGo info: ViDiGo info \r\nhello", host.DebugOutput );
                 Assert.Contains( "Error: ViDiGo error: ViDiGo error \r\noops", host.DebugOutput );
+            }
+        }
+
+        [Fact]
+        public void AFailedWrite_IsRetriedBeforeLaterRowsAreWritten()
+        {
+            using ( var host = new TestHost() )
+            {
+                var log = host.PluginManager.LogManager;
+                var file = Path.Combine( log.LogFolderPath, DateTime.Now.ToString( "yyyy-MM-dd" ) + ".txt" );
+                log.AddMessage( "ready" );
+                TestHost.WaitFor( () => File.Exists( file ) && File.ReadAllText( file ).Contains( "ready" ), "the first row" );
+
+                // A folder in the day file's place makes each append fail until it is gone.
+                File.Delete( file );
+                Directory.CreateDirectory( file );
+                log.AddMessage( "first" );
+                Thread.Sleep( 200 );
+                Directory.Delete( file );
+                log.AddMessage( "second" );
+
+                TestHost.WaitFor( () => File.Exists( file ) && File.ReadAllText( file ).Contains( "first" ) && File.ReadAllText( file ).Contains( "second" ), "both rows" );
+                var lines = File.ReadAllLines( file );
+                Assert.EndsWith( "=== first", lines[0] );
+                Assert.EndsWith( "=== second", lines[1] );
+                Assert.DoesNotContain( "Failed to write log", host.DebugOutput );
             }
         }
     }

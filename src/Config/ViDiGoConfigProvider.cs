@@ -52,7 +52,7 @@ namespace ViDiGoIntegrationBL.Config
                 }
             }
 
-            return GetFromSettings() ?? new ViDiGoPluginConfig();
+            return GetFromSettings() ?? new ViDiGoPluginConfig { LogFolderPath = "ViDiGo_LOG" };
         }
 
         /// <summary>

@@ -59,8 +59,7 @@ namespace ViDiGoIntegrationBL.Logic
             _cache = new ViDiGoCache(new List<PlayerElement>(), new ViDiGoPacket());
             _playerQueueEventHandlers = new ActionBlock<PlayerQueueEvent>(ProcessQueueEvent, new ExecutionDataflowBlockOptions { BoundedCapacity = 20 });
 
-            _config = config_provider.GetConfig();
-            ApplyConfig(_config);
+            ApplyConfig(config_provider.GetConfig());
 
             config_provider.ConfigChanged += (s, a) => {
 
@@ -535,9 +534,10 @@ namespace ViDiGoIntegrationBL.Logic
 
                 var content = new StringContent(message, Encoding.UTF8, "application/json");
 
-                var response = await _httpClient.PostAsync(uri, content);
-
-                _logger.AddMessage($"EventId='{event_id}' | Server response:\r\n{response}");
+                using (var response = await _httpClient.PostAsync(uri, content))
+                {
+                    _logger.AddMessage($"EventId='{event_id}' | Server response:\r\n{response}");
+                }
 
 
             }

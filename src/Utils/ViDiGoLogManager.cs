@@ -129,7 +129,7 @@ namespace ViDiGoIntegrationBL.Utils
 
         private void ProcessQueue( CancellationToken ct )
         {
-            Action<LogRow> writeRow = async log_row => {
+            Func<LogRow, Task> writeRow = async log_row => {
                                           string filePath = Path.Combine( this.LogFolderPath, log_row.FileName );
                                           string err = string.Empty;
                                           // The write is tried up to 5 times, 500 ms apart, before
@@ -159,7 +159,7 @@ namespace ViDiGoIntegrationBL.Utils
                 {
                     ct.ThrowIfCancellationRequested();
                 }
-                writeRow( row );
+                writeRow( row ).GetAwaiter().GetResult();
                 this._queue.PopHead( out _ );
             }
         }
