@@ -18,19 +18,19 @@ namespace ViDiGoIntegrationBL.Logic
         public ViDiGoXPlayerSubscriber()
         {
             // Get plugin manager
-            var temp_viDiGoPluginManager = SolrovanEnvironment.PluginManagerImpl?.CompositeImport(typeof(IViDiGoPluginManager)) as ViDiGoPluginManager;
+            var plugin_manager = SolrovanEnvironment.PluginManagerImpl?.CompositeImport(typeof(IViDiGoPluginManager)) as ViDiGoPluginManager;
 
             // When the plugin manager cannot be resolved, _brain and _debugLog stay null, so
             // OnEvent would throw on _brain.IsEnabled and then again on _debugLog in the catch.
-            if (temp_viDiGoPluginManager == null)
+            if (plugin_manager == null)
             {
                 //ATTENTION!
                 //Custom messages for the impossible situation are useless, this is not ViDiGoIntegration.bll
                 return;
             }
 
-            _debugLog = temp_viDiGoPluginManager.DebugLog;
-            _brain = new ViDiGoPluginBrain(temp_viDiGoPluginManager.ConfigProvider, _debugLog, temp_viDiGoPluginManager.LogManager);
+            _debugLog = plugin_manager.DebugLog;
+            _brain = new ViDiGoPluginBrain(plugin_manager.ConfigProvider, _debugLog, plugin_manager.LogManager);
         }
 
         public void Subscribe()
