@@ -38,7 +38,7 @@ namespace ViDiGoIntegrationBL.Logic
         private readonly D2LogStream _d2Logger;          // main logger (DJin.log)
         private readonly ViDiGoLogManager _logger;          // separated plugin logger and logging driver
         private ViDiGoCache _cache;
-        private string _incomeData = String.Empty;
+        private string _incomingData = String.Empty;
 
         private readonly ActionBlock<PlayerQueueEvent> _playerQueueEventHandlers;
 
@@ -97,18 +97,18 @@ namespace ViDiGoIntegrationBL.Logic
             var data = queue_event.Event.SaveToXmlStr();
 
             // Check whether the incoming event is doubled
-            if (string.Equals(_incomeData, data))
+            if (string.Equals(_incomingData, data))
             {
                 // Just skip doubled event without spam in the log
                 return;
             }
 
-            _incomeData = data;
+            _incomingData = data;
 
             PlayerQueue incoming_queue;
             try
             {
-                incoming_queue = ParsePlayerElements(_d2Logger, _config, XDocument.Parse(_incomeData));
+                incoming_queue = ParsePlayerElements(_d2Logger, _config, XDocument.Parse(_incomingData));
             }
             catch (System.Xml.XmlException)
             {
@@ -187,7 +187,7 @@ namespace ViDiGoIntegrationBL.Logic
             // It expected that "_putCurrent" value > 0 for this case (see OnPlayerQueueChanged() x-player event).
             // It's make no sense for next playing (but we can post it if required in config)
 
-            if (_startHotResReasonMap.Contains(incoming_queue.Reason))
+            if (_startHotResReasons.Contains(incoming_queue.Reason))
             {
                 _logger.AddMessage($"EventId='{queue_event.EventId}' | Packet is really new, but skipped, reason: '{incoming_queue.Reason}'");
                 return;
@@ -224,7 +224,7 @@ namespace ViDiGoIntegrationBL.Logic
 
             if (config.IsEnabled && string.IsNullOrWhiteSpace(config.TargetUri))
             {
-                _logger.AddError($"ViDiGo setting error - Target URI is not set");
+                _logger.AddError("ViDiGo setting error - Target URI is not set");
             }
 
 
@@ -239,23 +239,23 @@ namespace ViDiGoIntegrationBL.Logic
         }
 
         [CanBeNull]
-        private static PlayerQueue ParsePlayerElements(D2LogStream debug_log, [NotNull] ViDiGoPluginConfig config, [NotNull] XDocument param)
+        private static PlayerQueue ParsePlayerElements(D2LogStream debug_log, [NotNull] ViDiGoPluginConfig config, [NotNull] XDocument queue_xml)
         {
-            var builder_context = param.Root;
+            var root = queue_xml.Root;
 
-            if (builder_context == null)
+            if (root == null)
             {
                 // impossible case.
                 return null;
             }
 
-            long event_local_time = ParseEventLocalTime(builder_context);
+            long event_local_time = ParseEventLocalTime(root);
 
-            var elems = builder_context.Elements("ELEM").Select(x => PlayerElement.Build(x, config, event_local_time, debug_log)).Where(x => x != null).ToList();
+            var elems = root.Elements("ELEM").Select(x => PlayerElement.Build(x, config, event_local_time, debug_log)).Where(x => x != null).ToList();
 
-            var reserve_mode = ParseReserveMode(builder_context);
+            var reserve_mode = ParseReserveMode(root);
 
-            var reason = ParseReason(builder_context);
+            var reason = ParseReason(root);
 
             return new PlayerQueue(elems, reserve_mode, reason);
         }
@@ -264,11 +264,11 @@ namespace ViDiGoIntegrationBL.Logic
         {
             long result = 0L;
 
-            var v1 = root.Elements("EventLocalTime").FirstOrDefault();
+            var event_local_time_xml = root.Elements("EventLocalTime").FirstOrDefault();
 
-            if (v1 != null)
+            if (event_local_time_xml != null)
             {
-                result = v1.ToLong(0);
+                result = event_local_time_xml.ToLong(0);
             }
 
             return result;
@@ -278,11 +278,11 @@ namespace ViDiGoIntegrationBL.Logic
         {
             bool result = false;
 
-            var v1 = root.Elements("ReserveMode").FirstOrDefault();
+            var reserve_mode_xml = root.Elements("ReserveMode").FirstOrDefault();
 
-            if (v1 != null)
+            if (reserve_mode_xml != null)
             {
-                result = (v1.ToInt(0) == 1);
+                result = (reserve_mode_xml.ToInt(0) == 1);
             }
 
             return result;
@@ -292,11 +292,11 @@ namespace ViDiGoIntegrationBL.Logic
         {
             string result = string.Empty;
 
-            var v1 = root.Elements("Reason").FirstOrDefault();
+            var reason_xml = root.Elements("Reason").FirstOrDefault();
 
-            if (v1 != null)
+            if (reason_xml != null)
             {
-                result = v1.ToString(string.Empty);
+                result = reason_xml.ToString(string.Empty);
             }
 
             return result;
@@ -597,7 +597,7 @@ namespace ViDiGoIntegrationBL.Logic
 
         // Users simply do not understand why the plugin rejects packages from queue items composed of several fragments,
         // so let the server do this (and, for example, display the fragment if necessary)
-        private static readonly HashSet<string> _startHotResReasonMap = new HashSet<string> { "StartNext, StartHotRes", "Play, StartHotRes" };
+        private static readonly HashSet<string> _startHotResReasons = new HashSet<string> { "StartNext, StartHotRes", "Play, StartHotRes" };
 
         //==============================================================================
         //  IDisposable implementation
