@@ -353,8 +353,8 @@ namespace ViDiGoIntegrationBL.Logic
             }
 
             // There can be several suitable elements (starting earliest and lying inside the common block)
-            // Take one by StartTime/RuntimeMS values
-            var new_playing_item = incoming_items_hashset.OrderBy(x => x.StartTimeMs).ThenByDescending(x => x.RuntimeMs).First();
+            // Take one by StartTime/Runtime values
+            var new_playing_item = incoming_items_hashset.OrderBy(x => x.StartTimeMs).ThenByDescending(x => x.Runtime).First();
 
             logger.AddMessage($"New playing item found: {new_playing_item.ToInfoString()}");
 
@@ -382,7 +382,7 @@ namespace ViDiGoIntegrationBL.Logic
                 return null;
             }
 
-            var new_next_playing_item = incoming_items_hashset.OrderBy(x => x.StartTimeMs).ThenByDescending(x => x.RuntimeMs).First();
+            var new_next_playing_item = incoming_items_hashset.OrderBy(x => x.StartTimeMs).ThenByDescending(x => x.Runtime).First();
 
             logger.AddMessage($"New next playing item outside the Black-list found: {new_next_playing_item.ToInfoString()}");
 

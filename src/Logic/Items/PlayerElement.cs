@@ -56,11 +56,11 @@ namespace ViDiGoIntegrationBL.Logic.Items
 
         public int StartTimeMs { get; }
 
-        public string RuntimeMs { get; }
+        public string Runtime { get; }
 
         public string StartOffsetMs { get; }
 
-        public Solrovan.MediaType Type { get; }
+        public MediaType Type { get; }
 
         public string Category { get; }
 
@@ -85,9 +85,9 @@ namespace ViDiGoIntegrationBL.Logic.Items
                 false, null, string.Empty, null, title, MediaType.UnDef, string.Empty);
         }
 
-        private PlayerElement(int id, string block_file_name, string name, string status, bool in_black_list, int start_time_ms, string runtime_ms,
+        private PlayerElement(int id, string block_file_name, string name, string status, bool in_black_list, int start_time_ms, string runtime,
             string start_offset_ms, uint start_play_delay_ms, bool non_title, [CanBeNull] string replaced_artist, string artist,
-            [CanBeNull] string replaced_title, string title, Solrovan.MediaType type, string category)
+            [CanBeNull] string replaced_title, string title, MediaType type, string category)
         {
             Id = id;
             BlockFileName = block_file_name;
@@ -95,7 +95,7 @@ namespace ViDiGoIntegrationBL.Logic.Items
             IsPlaying = status == "playing";
             InBlackList = in_black_list;
             StartTimeMs = start_time_ms;
-            RuntimeMs = runtime_ms;
+            Runtime = runtime;
             StartOffsetMs = start_offset_ms;
             StartPlayDelayMs = start_play_delay_ms;
             NonTitle = non_title;
@@ -170,13 +170,13 @@ namespace ViDiGoIntegrationBL.Logic.Items
             }
 
             var start_time_ms = GetStartTimeMs(elem_xml);
-            var runtime_ms = GetRuntimeMs(elem_xml);
+            var runtime = GetRuntime(elem_xml);
             var start_offset_ms = GetStartOffsetMs(elem_xml, freq, debug_log);
             var start_play_delay_ms = GetStartPlayDelayMs(node_xml, config, event_local_time);
             var artist = GetArtist(elem_xml);
             var category = GetCategory(elem_xml);
 
-            return new PlayerElement(id, block_file_name, element_name, status, false, start_time_ms, runtime_ms, start_offset_ms, start_play_delay_ms, user_attribs_result.IsNonTitle,
+            return new PlayerElement(id, block_file_name, element_name, status, false, start_time_ms, runtime, start_offset_ms, start_play_delay_ms, user_attribs_result.IsNonTitle,
                 user_attribs_result.ReplaceArtistValue, artist, user_attribs_result.ReplaceTitleValue, title, media_type, category);
         }
 
@@ -219,10 +219,10 @@ namespace ViDiGoIntegrationBL.Logic.Items
         /// gives "00:03:45". The hours field wraps after 24 hours because days are not printed.
         /// </summary>
         [NotNull]
-        private static string GetRuntimeMs(XContainer elem_xml)
+        private static string GetRuntime(XContainer elem_xml)
         {
-            var runtime_s = elem_xml.Element("Runtime").ToInt(0);
-            return TimeSpan.FromMilliseconds(runtime_s).ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
+            var runtime_ms = elem_xml.Element("Runtime").ToInt(0);
+            return TimeSpan.FromMilliseconds(runtime_ms).ToString("hh\\:mm\\:ss", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -232,24 +232,24 @@ namespace ViDiGoIntegrationBL.Logic.Items
         private static string GetStartOffsetMs(XContainer elem_xml, int freq, D2LogStream debug_log)
         {
             // roll-in in frames
-            var rool_in = elem_xml.Element("FONO_INFO")?.Element("RollIn").ToInt(0) ?? 0;
-            if (rool_in < 0)
+            var roll_in = elem_xml.Element("FONO_INFO")?.Element("RollIn").ToInt(0) ?? 0;
+            if (roll_in < 0)
             {
-                var warn_message = $"'RoolIn'='{rool_in}': negative value";
+                var warn_message = $"'RoolIn'='{roll_in}': negative value";
                 debug_log.Warning("ViDiGo: Elem parse error", warn_message);
                 return 0.ToString();
             }
 
             // millisecond
-            var roll_in_ms = (int) (rool_in * 1000L / freq);
+            var roll_in_ms = (int) (roll_in * 1000L / freq);
 
             return roll_in_ms.ToString();
         }
 
-        private static Solrovan.MediaType GetElemMediaType(XContainer elem_xml)
+        private static MediaType GetElemMediaType(XContainer elem_xml)
         {
             var type_int = elem_xml.Element("FONO_INFO")?.Element("Type").ToInt(0) ?? 0;
-            return EnumHelper.ParseEnum(type_int, Solrovan.MediaType.UnDef);
+            return EnumHelper.ParseEnum(type_int, MediaType.UnDef);
         }
 
         [CanBeNull]
@@ -296,7 +296,7 @@ namespace ViDiGoIntegrationBL.Logic.Items
 
             // The times are in 100 ns ticks, so dividing by 10000 gives milliseconds. For example,
             // a difference of 25000000 ticks gives 2500 ms.
-            var delay = (start_time - event_local_time) / 10_000;
+            var delay = (start_time - event_local_time) / TimeSpan.TicksPerMillisecond;
             if (delay <= 0 || delay >= 10_000)
             {
                 return 0;
@@ -336,7 +336,7 @@ namespace ViDiGoIntegrationBL.Logic.Items
             var result = new JObject
             {
                 ["Name"] = Name,
-                ["Duration"] = RuntimeMs,
+                ["Duration"] = Runtime,
                 ["MsStartOffset"] = StartOffsetMs
             };
 
@@ -374,7 +374,7 @@ namespace ViDiGoIntegrationBL.Logic.Items
         public bool IsViDiGoDataEqual([NotNull] PlayerElement element)
         {
             return element.Name == Name
-                   && element.RuntimeMs == RuntimeMs
+                   && element.Runtime == Runtime
                    && element.StartOffsetMs == StartOffsetMs
                    && element.NonTitle == NonTitle;
         }
