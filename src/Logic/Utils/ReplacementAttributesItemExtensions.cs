@@ -14,7 +14,7 @@ namespace ViDiGoIntegrationBL.Logic.Utils
 
             // Zero media type means no specific type, so an empty item with all properties null is
             // returned.
-            if (media_type != 0)
+            if (media_type != MediaType.UnDef)
             {
                 found = items.FirstOrDefault(x => x.Type == media_type);
 

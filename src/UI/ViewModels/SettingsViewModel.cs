@@ -7,13 +7,13 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using CommonUtils.Annotations;
 using Solrovan;
+using Solrovan.AirSchedule;
 using ViDiGoIntegrationBL.Config;
 using ViDiGoIntegrationBL.Config.Items;
 using ViDiGoIntegrationBL.Logic.Utils;
 using ViDiGoIntegrationBL.Properties;
 using ViDiGoIntegrationBL.Utils;
 using WpfUtils.Notifiers;
-using WpfUtils.Windows.BaseViewModels;
 using WpfUtils.Windows.BaseViewModels.Dialogs;
 
 namespace ViDiGoIntegrationBL.UI.ViewModels
@@ -92,7 +92,7 @@ namespace ViDiGoIntegrationBL.UI.ViewModels
                                                           }
                                                         );
 
-            ((BaseWindowViewModel)this).WindowTitle = Resources.SettingWindowTitile;
+            this.WindowTitle = Resources.SettingWindowTitile;
             this.ModelToViewModel();
         }
 
@@ -116,14 +116,14 @@ namespace ViDiGoIntegrationBL.UI.ViewModels
             // BlackListTypes is a bit set: 1 commercial, 2 news, 4 broadcast, 16 music, 1073741824
             // (bit 30) undefined. ViewModelToModel must use the same values. For example, 19 means
             // commercial, news and music.
-            this.CommercialInBlackList = (this.Config.BlackListTypes & 1) != 0;
-            this.NewsInBlackList = (this.Config.BlackListTypes & 2) != 0;
-            this.MusicInBlackList = (this.Config.BlackListTypes & 16) != 0;
-            this.BroadcastInBlackList = (this.Config.BlackListTypes & 4) != 0;
-            this.UndefinedInBlackList = (this.Config.BlackListTypes & 1073741824) != 0;
+            this.CommercialInBlackList = (this.Config.BlackListTypes & (int) BlockType.Commercial) != 0;
+            this.NewsInBlackList = (this.Config.BlackListTypes & (int) BlockType.News) != 0;
+            this.MusicInBlackList = (this.Config.BlackListTypes & (int) BlockType.Music) != 0;
+            this.BroadcastInBlackList = (this.Config.BlackListTypes & (int) BlockType.Broadcast) != 0;
+            this.UndefinedInBlackList = (this.Config.BlackListTypes & (int) BlockType.Undefined) != 0;
 
             // Media type 0 gets no row. Every other value gets one row, in enum order.
-            var mediaTypes = Enum.GetValues( typeof( MediaType ) ).Cast<MediaType>().Where( x => (int) x != 0 );
+            var mediaTypes = Enum.GetValues( typeof( MediaType ) ).Cast<MediaType>().Where( x => x != MediaType.UnDef );
             foreach ( var type in mediaTypes )
             {
                 this.ReplacementAttributes.Add( this.Config.ReplacementAttributes.GetReplacementAttribute( type ) );
@@ -150,23 +150,23 @@ namespace ViDiGoIntegrationBL.UI.ViewModels
 
             if ( this.CommercialInBlackList )
             {
-                this.Config.BlackListTypes |= 1;
+                this.Config.BlackListTypes |= (int) BlockType.Commercial;
             }
             if ( this.NewsInBlackList )
             {
-                this.Config.BlackListTypes |= 2;
+                this.Config.BlackListTypes |= (int) BlockType.News;
             }
             if ( this.BroadcastInBlackList )
             {
-                this.Config.BlackListTypes |= 4;
+                this.Config.BlackListTypes |= (int) BlockType.Broadcast;
             }
             if ( this.MusicInBlackList )
             {
-                this.Config.BlackListTypes |= 16;
+                this.Config.BlackListTypes |= (int) BlockType.Music;
             }
             if ( this.UndefinedInBlackList )
             {
-                this.Config.BlackListTypes |= 1073741824;
+                this.Config.BlackListTypes |= (int) BlockType.Undefined;
             }
             
             // The whole list is replaced by the rows shown in the dialog.
