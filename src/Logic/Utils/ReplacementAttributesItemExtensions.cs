@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Solrovan;
-using ViDiGoIntegrationBL.Config;
 using ViDiGoIntegrationBL.Config.Items;
 
 namespace ViDiGoIntegrationBL.Logic.Utils
@@ -10,13 +9,11 @@ namespace ViDiGoIntegrationBL.Logic.Utils
     {
         public static ReplacementAttributesItem GetReplacementAttribute(this IEnumerable<ReplacementAttributesItem> items, MediaType media_type)
         {
-            ReplacementAttributesItem found;
-
-            // Zero media type means no specific type, so an empty item with all properties null is
+            // Zero media type means no specific type, so an item with empty attribute names is
             // returned.
             if (media_type != MediaType.UnDef)
             {
-                found = items.FirstOrDefault(x => x.Type == media_type);
+                var found = items.FirstOrDefault(x => x.Type == media_type);
 
                 // An unconfigured type still gets an item carrying that type, so callers never
                 // receive null.
@@ -29,9 +26,7 @@ namespace ViDiGoIntegrationBL.Logic.Utils
             }
 
             // Return default (empty) values
-            found = new ReplacementAttributesItem();
-
-            return found; // Returning empty ReplacementAttribute with all properties == null
+            return new ReplacementAttributesItem();
         }
     }
 }
